@@ -31,19 +31,29 @@ namespace DiffLibrary
 
                 if (correctParams.Count > 0) {
                     xmlTextWriter.WriteElementString("P", "Params are:");
+                    WriteNodes(xmlTextWriter, wrongParams);
                     xmlTextWriter.WriteElementString("P", "Params should be:");
-                    xmlTextWriter.WriteElementString("P", "BUGBUG");
+                    WriteNodes(xmlTextWriter, correctParams);
                 }
 
                 if (correctReturnValue.Count > 0) {
                     xmlTextWriter.WriteElementString("P", "Return value is:");
+                    WriteNodes(xmlTextWriter, wrongReturnValue);
                     xmlTextWriter.WriteElementString("P", "Return value should be:");
-                    xmlTextWriter.WriteElementString("P", "BUGBUG");
+                    WriteNodes(xmlTextWriter, correctReturnValue);
                 }
             }
             stringWriter.Flush();
             stringWriter.Close();
             return stringWriter.ToString();
+        }
+
+        //writes each node's xml as the text of a P, so that it shows in a browser
+        private void WriteNodes(XmlTextWriter xmlTextWriter, List<XmlNode> nodes)
+        {
+            foreach (XmlNode node in nodes) {
+                xmlTextWriter.WriteElementString("P", node.OuterXml);
+            }
         }
 
         public bool AnyDifferences()
@@ -76,11 +86,32 @@ namespace DiffLibrary
                 toCompare.m_Matched = true;
                 DiffReportItem compareReport = new DiffReportItem();
                 compareReport.entry = this;
+                CompareNodes(toCompare, "m", compareReport.wrongParams, compareReport.correctParams);
+                CompareNodes(toCompare, "return", compareReport.wrongReturnValue, compareReport.correctReturnValue);
                 return compareReport;
             } else {
                 throw new Exception("Tried to Compare types with different ids.\nCompare ID 1: " + this.ID + "\nCompare ID 2: " + toCompare.ID);   
             }
 
+        }
+
+        //where this entry's tag nodes in its syntax differ from toCompare's, puts this entry's into wrong and toCompare's into correct
+        private void CompareNodes(DiffEntry toCompare, string tag, List<XmlNode> wrong, List<XmlNode> correct)
+        {
+            string wrongXml = "";
+            string correctXml = "";
+            foreach (XmlNode node in m_Node.SelectNodes("syntax//" + tag)) {
+                wrong.Add(node);
+                wrongXml += node.OuterXml;
+            }
+            foreach (XmlNode node in toCompare.m_Node.SelectNodes("syntax//" + tag)) {
+                correct.Add(node);
+                correctXml += node.OuterXml;
+            }
+            if (wrongXml == correctXml) {
+                wrong.Clear();
+                correct.Clear();
+            }
         }
 
         public string ID {
@@ -252,6 +283,7 @@ namespace DiffLibrary
             XmlNodeList fromXgenNodes = fromXgen.SelectNodes("/xanxs/xanx");
             foreach (XmlNode node in fromXgenNodes) {
                 if (IsRefXANXNode(node)) {
+                    RecurseChildNodes(node);
                     DiffEntry entry = new DiffEntry(node);
                     DoHeuristicCleanup(entry);
                     fromXGenList.Add(entry.ID);
