@@ -29,18 +29,18 @@ namespace DiffLibrary.Tests
             return diff;
         }
 
-        static string Topic(string tag, string id, string syntax)
+        static string Topic(string id, string syntax)
         {
-            return "<" + tag + " id='" + id + "'>" + (syntax == null ? "<title>About</title>" : "<syntax><code>" + syntax + "</code></syntax>") + "</" + tag + ">";
+            return "<xanx id='" + id + "'>" + (syntax == null ? "<title>About</title>" : "<syntax><code>" + syntax + "</code></syntax>") + "</xanx>";
         }
 
         [Fact]
         public void ReportListsTopicsToAddAndToDelete()
         {
-            string report = Run(Topic("xanx", "T:Lib.Calc", "class Calc") + Topic("xanx", "M:Lib.Calc.Add", "Add()")
-                    + Topic("xanx", "N:Lib", null) + Topic("xanx", "M:Lib.Box`1.Put{`0}", "Put()"),
-                Topic("xanx", "T:Lib.Calc", "class <a href='T:Lib.Calc'>Calc</a>"), Topic("xanx", "M:Lib.Calc.Old", "Old()"),
-                Topic("xanx", "Lib.About", null), Topic("xanx", "M:Lib.Box``1.Put.{``0}", "Put()")).GetHTMLDiffResults();
+            string report = Run(Topic("T:Lib.Calc", "class Calc") + Topic("M:Lib.Calc.Add", "Add()")
+                    + Topic("N:Lib", null) + Topic("M:Lib.Box`1.Put{`0}", "Put()"),
+                Topic("T:Lib.Calc", "class <a href='T:Lib.Calc'>Calc</a>"), Topic("M:Lib.Calc.Old", "Old()"),
+                Topic("Lib.About", null), Topic("M:Lib.Box``1.Put.{``0}", "Put()")).GetHTMLDiffResults();
 
             string toAdd = report.Substring(0, report.IndexOf("Files That Must Be Deleted"));
             string toDelete = report.Substring(toAdd.Length);
@@ -63,8 +63,8 @@ namespace DiffLibrary.Tests
         [Fact]
         public void DebugFilesHoldSortedIdsAndCleanedSyntax()
         {
-            Run(Topic("xanx", "M:Lib.Calc.Add", "int <m><attrs><params/></attrs>int a</m>") + Topic("xanx", "T:Lib.Calc", "class Calc"),
-                Topic("xanx", "M:Lib.Calc.Add", "int <m>int a</m>"), Topic("xanx", "M:Lib.Box``1.Put.{``0}", "Put()"), Topic("xanx", "T:Lib.Calc", "class Calc"));
+            Run(Topic("M:Lib.Calc.Add", "int <m><attrs><params/></attrs>int a</m>") + Topic("T:Lib.Calc", "class Calc"),
+                Topic("M:Lib.Calc.Add", "int <m>int a</m>"), Topic("M:Lib.Box``1.Put.{``0}", "Put()"), Topic("T:Lib.Calc", "class Calc"));
 
             Assert.Equal(new[] { "M:Lib.Box`1.Put{`0}", "T:Lib.Calc", "M:Lib.Calc.Add" }, File.ReadAllLines(@"C:\FromDocs.txt"));
             Assert.Equal(new[] { "T:Lib.Calc", "M:Lib.Calc.Add" }, File.ReadAllLines(@"C:\FromXGen.txt"));
@@ -78,10 +78,10 @@ namespace DiffLibrary.Tests
         [Fact]
         public void ReportListsChangedParamsAndReturnValues()
         {
-            string report = Run(Topic("xanx", "M:Lib.P", "<m><attrs><params/></attrs>int a</m>") + Topic("xanx", "M:Lib.R", "<return><attrs><const/></attrs>int</return>")
-                    + Topic("xanx", "M:Lib.T", "<return>long</return><m>long <a href='y'>b</a></m>"),
-                Topic("xanx", "M:Lib.P", "<m>int a</m>"), Topic("xanx", "M:Lib.R", "<return>int</return>"),
-                Topic("xanx", "M:Lib.T", "<return>int</return><m>int <a href='x'>a</a></m>")).GetHTMLDiffResults();
+            string report = Run(Topic("M:Lib.P", "<m><attrs><params/></attrs>int a</m>") + Topic("M:Lib.R", "<return><attrs><const/></attrs>int</return>")
+                    + Topic("M:Lib.T", "<return>long</return><m>long <a href='y'>b</a></m>"),
+                Topic("M:Lib.P", "<m>int a</m>"), Topic("M:Lib.R", "<return>int</return>"),
+                Topic("M:Lib.T", "<return>int</return><m>int <a href='x'>a</a></m>")).GetHTMLDiffResults();
 
             string changed = report.Substring(report.IndexOf("<h2>Changed Files</h2>"));
             Assert.Contains("<h3>M:Lib.P</h3><P>Params are:</P><P>&lt;m&gt;&lt;/m&gt;</P>"
