@@ -186,8 +186,8 @@ namespace DiffLibrary
 
         private void WriteDebugDiffManifests(XmlDocument fromDocs, XmlDocument fromAssembly)
         {
-            XmlTextWriter writerDocsCleaned = new XmlTextWriter(@"C:\FromDocsParams.xml", null);
-            XmlTextWriter writerXGenCleaned = new XmlTextWriter(@"C:\FromXGenParams.xml", null);
+            XmlTextWriter writerDocsCleaned = new XmlTextWriter(Path.Combine(Path.GetTempPath(), "FromDocsParams.xml"), null);
+            XmlTextWriter writerXGenCleaned = new XmlTextWriter(Path.Combine(Path.GetTempPath(), "FromXGenParams.xml"), null);
 
             writerDocsCleaned.Formatting = Formatting.Indented;
             writerXGenCleaned.Formatting = Formatting.Indented;
@@ -202,7 +202,7 @@ namespace DiffLibrary
                 XmlNode XGenXANNode = node;
                 XmlNode docsXANXNode = GetXanxNode(fromDocs, XGenXANNode.Attributes["id"].Value);
 
-                if (docsXANXNode == null || docsXANXNode.SelectSingleNode("syntax") == null) {
+                if (docsXANXNode == null || docsXANXNode.SelectSingleNode("syntax") == null || XGenXANNode.SelectSingleNode("syntax") == null) {
                     continue;
                 }
 
@@ -296,7 +296,7 @@ namespace DiffLibrary
             fromDocsList.Sort(CompareTypeNames);
             fromXGenList.Sort(CompareTypeNames);
 
-            StreamWriter docsWriter = new StreamWriter(@"C:\FromDocs.txt");
+            StreamWriter docsWriter = new StreamWriter(Path.Combine(Path.GetTempPath(), "FromDocs.txt"));
             foreach (string entry in fromDocsList) {
                 docsWriter.WriteLine(entry);
             }
@@ -304,7 +304,7 @@ namespace DiffLibrary
             docsWriter.Flush();
             docsWriter.Close();
 
-            StreamWriter assemblyWriter = new StreamWriter(@"C:\FromXGen.txt");
+            StreamWriter assemblyWriter = new StreamWriter(Path.Combine(Path.GetTempPath(), "FromXGen.txt"));
             foreach (string entry in fromXGenList) {
                 assemblyWriter.WriteLine(entry);
             }

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DiffLibrary.Tests
 {
-    // One class, so that the tests run one after another: the library writes its debug files to the working directory.
+    // One class, so that the tests run one after another: the library writes its debug files to the temp folder.
     public class DiffTests
     {
         const string Xsl = "<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>"
@@ -63,13 +63,15 @@ namespace DiffLibrary.Tests
         [Fact]
         public void DebugFilesHoldSortedIdsAndCleanedSyntax()
         {
-            Run(Topic("M:Lib.Calc.Add", "int <m><attrs><params/></attrs>int a</m>") + Topic("T:Lib.Calc", "class Calc"),
-                Topic("M:Lib.Calc.Add", "int <m>int a</m>"), Topic("M:Lib.Box``1.Put.{``0}", "Put()"), Topic("T:Lib.Calc", "class Calc"));
+            // M:Lib.Calc.Old has syntax in the docs only
+            Run(Topic("M:Lib.Calc.Add", "int <m><attrs><params/></attrs>int a</m>") + Topic("T:Lib.Calc", "class Calc") + Topic("M:Lib.Calc.Old", null),
+                Topic("M:Lib.Calc.Add", "int <m>int a</m>"), Topic("M:Lib.Box``1.Put.{``0}", "Put()"), Topic("T:Lib.Calc", "class Calc"), Topic("M:Lib.Calc.Old", "Old()"));
 
-            Assert.Equal(new[] { "M:Lib.Box`1.Put{`0}", "T:Lib.Calc", "M:Lib.Calc.Add" }, File.ReadAllLines(@"C:\FromDocs.txt"));
-            Assert.Equal(new[] { "T:Lib.Calc", "M:Lib.Calc.Add" }, File.ReadAllLines(@"C:\FromXGen.txt"));
-            string docsSyntax = File.ReadAllText(@"C:\FromDocsParams.xml");
-            string xgenSyntax = File.ReadAllText(@"C:\FromXGenParams.xml");
+            string temp = Path.GetTempPath();
+            Assert.Equal(new[] { "M:Lib.Box`1.Put{`0}", "T:Lib.Calc", "M:Lib.Calc.Add", "M:Lib.Calc.Old" }, File.ReadAllLines(Path.Combine(temp, "FromDocs.txt")));
+            Assert.Equal(new[] { "T:Lib.Calc", "M:Lib.Calc.Add" }, File.ReadAllLines(Path.Combine(temp, "FromXGen.txt")));
+            string docsSyntax = File.ReadAllText(Path.Combine(temp, "FromDocsParams.xml"));
+            string xgenSyntax = File.ReadAllText(Path.Combine(temp, "FromXGenParams.xml"));
             Assert.Contains("<m>", docsSyntax);
             Assert.Contains("<params>", xgenSyntax);
             Assert.DoesNotContain("int", docsSyntax + xgenSyntax);
