@@ -196,10 +196,9 @@ namespace DiffLibrary
             writerXGenCleaned.WriteStartElement("diffs");
 
             XmlNodeList xanxNodesXGen = fromAssembly.SelectNodes("xanxs/xanx");
-            foreach (XmlNode node in xanxNodesXGen) {
+            foreach (XmlNode XGenXANNode in xanxNodesXGen) {
 
                 //find this node in the fromDocs, write both, this is very hacky and got to redo this once I figure out test runs
-                XmlNode XGenXANNode = node;
                 XmlNode docsXANXNode = GetXanxNode(fromDocs, XGenXANNode.Attributes["id"].Value);
 
                 if (docsXANXNode == null || docsXANXNode.SelectSingleNode("syntax") == null || XGenXANNode.SelectSingleNode("syntax") == null) {
@@ -253,9 +252,7 @@ namespace DiffLibrary
 
         private XmlNode GetXanxNode(XmlDocument xdoc, string canonicalName)
         {
-            XmlNode returnMe = null;
-            returnMe = xdoc.SelectSingleNode("xanxs/xanx[@id='" + canonicalName + "']");
-            return returnMe;
+            return xdoc.SelectSingleNode("xanxs/xanx[@id='" + canonicalName + "']");
         }
 
         private void CompareManifests(XmlDocument fromDocs, XmlDocument fromXgen)
@@ -466,7 +463,6 @@ namespace DiffLibrary
             idTransform.Transform(XmlPath, writer);
             writer.Close();
             XmlDocument topic = new XmlDocument();
-            string xmlDoc = stringWriter.ToString();
             topic.LoadXml(stringWriter.ToString());
             XmlNode node = topic.SelectSingleNode("topic/id");
             if (node != null) {
