@@ -396,11 +396,11 @@ namespace DiffLibrary
             }
 
             if (node.Name == "return" || node.Name == "m") {
-                bool noAttr = false;
+                bool hasAttrs = false;
                 foreach (XmlNode childNode in node.ChildNodes) {
-                    if (childNode.Name == "attrs") { noAttr = true; }
+                    if (childNode.Name == "attrs") { hasAttrs = true; }
                 }
-                if (!noAttr) {
+                if (!hasAttrs) {
                     node.InnerXml = "";
                 }
             }
