@@ -321,13 +321,13 @@ namespace DiffLibrary
 
             foreach (DiffEntry entry in fromDocsEntries) {
                 if (entry.Matched == false) {
-                    onlyInFromXGen.Add(entry);
+                    onlyInFromDocs.Add(entry);
                 }
             }
 
             foreach (DiffEntry entry in fromXGenEntries) {
                 if (entry.Matched == false) {
-                    onlyInFromDocs.Add(entry);
+                    onlyInFromXGen.Add(entry);
                 }
             }
 
@@ -337,17 +337,17 @@ namespace DiffLibrary
             writer.WriteStartElement("body");
 
             writer.WriteElementString("h2", "Files That Must Be Added");
-            writer.WriteElementString("h3", "Total # To Add: " + onlyInFromDocs.Count);
+            writer.WriteElementString("h3", "Total # To Add: " + onlyInFromXGen.Count);
             writer.WriteStartElement("ul");
-            foreach (DiffEntry entry in onlyInFromDocs) {
+            foreach (DiffEntry entry in onlyInFromXGen) {
                 writer.WriteElementString("li", entry.ID);
             }
             writer.WriteEndElement();
 
             writer.WriteElementString("h2", "Files That Must Be Deleted");
-            writer.WriteElementString("h3", "Total # To Delete: " + onlyInFromXGen.Count);
+            writer.WriteElementString("h3", "Total # To Delete: " + onlyInFromDocs.Count);
             writer.WriteStartElement("ul");
-            foreach (DiffEntry entry in onlyInFromXGen) {
+            foreach (DiffEntry entry in onlyInFromDocs) {
                 writer.WriteElementString("li", entry.ID);
             }
             writer.WriteEndElement();
